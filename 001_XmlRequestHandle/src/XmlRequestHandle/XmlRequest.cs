@@ -125,6 +125,24 @@ namespace XmlRequestHandle
         }
 
         /// <summary>
+        /// Loads the received text; false when it is not XML.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool ParseXmlString(string sXml)
+        {
+            try
+            {
+                m_pXmlDoc.LoadXml(sXml);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
+            m_bDocEmpty = false;
+            return true;
+        }
+
+        /// <summary>
         /// Every failure returns the empty string: a missing tag, an empty tag or a signature
         /// mismatch. Callers cannot tell a failed check from empty content.
         /// </summary>

@@ -121,6 +121,16 @@ namespace XmlRequestHandle
 
         #region Utilities
 
+        /// <summary>
+        /// Loads the template: a Txn with an empty HandshakeId holding an empty Content and Sig.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool CreateBlankResponseXml()
+        {
+            m_pXmlDoc.LoadXml("<" + TxnTag + " " + HandshakeIdAttr + "=\"\"><" + ContentTag + " /><" + SigTag + " /></" + TxnTag + ">");
+            return true;
+        }
+
         public string GetResponseString()
         {
             // Both sData and sHandshakeId must have been assigned at least once, in either order.
