@@ -243,7 +243,7 @@ namespace SecureDownloadAPI
 						codecHmodule = LoadLibrary(currentDownload.codecLocalPath);
 				}
 
-				if(codecHmodule.ToInt32() == 0)
+				if(IntPtr.Zero == codecHmodule)
 				{
 					throw new SecureDownloadException(SecureDownloadException.Type.SystemError, "Could Not Load Codec: " + Marshal.GetLastWin32Error());
 				}
@@ -292,7 +292,7 @@ namespace SecureDownloadAPI
 			if(false == activeDownloads.TryGetValue(handle, out currentDownload))
 				return;
 
-			if((-1 != currentDownload.codecHandle) && (codecHmodule.ToInt32() != 0))
+			if((-1 != currentDownload.codecHandle) && (IntPtr.Zero != codecHmodule))
 			{
 				returnCode = DownloadCodec.CloseDecoder(currentDownload.codecHandle);
 				currentDownload.codecHandle = -1;
