@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using SecureDownloadAPI;
 using Xunit;
 
@@ -16,6 +17,9 @@ public class DecoderTests
 
     static readonly string Codec = Path.Combine(AppContext.BaseDirectory, "DownloadCodec.dll");
     readonly string sDirectory = Directory.CreateTempSubdirectory().FullName;
+
+    [DllImport("kernel32")]
+    static extern bool FreeLibrary(IntPtr module);
 
     static SecureDownloadException.Type ErrorOf(Action pAction)
     {
@@ -93,7 +97,13 @@ public class DecoderTests
         Assert.False(pDecoder.IsOpen(nHandle));
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(Path.Combine(sDirectory, "PID-1")));
 
+        using Decoder pOther = new Decoder();
+        int nOther = pOther.InitalizeDecoder(Receipt("t", "h"), sDirectory);
+        pOther.SetCodecPath(nOther, Codec);
+        Assert.Throws<SecureDownloadException>(() => pOther.Open(nOther));
         pDecoder.Dispose();
         Assert.Equal(IntPtr.Zero, pDecoder.codecHmodule);
+        // The other decoder's reference to the codec module is still held.
+        Assert.True(FreeLibrary(pOther.codecHmodule));
     }
 }

@@ -28,7 +28,8 @@ public class MessageTests
 
         XmlResponse pHalf = new XmlResponse();
         pHalf.sHandshakeId = "abc";
-        Assert.Throws<XmlResponseException>(() => pHalf.GetResponseString());
+        Exception pError = Assert.Throws<XmlResponseException>(() => pHalf.GetResponseString());
+        Assert.Equal("Either or HandshakeId has been set", pError.Message);
     }
 
     [Fact]
@@ -53,6 +54,7 @@ public class MessageTests
     public void BadRequestsThrow()
     {
         Assert.Equal("The array is empty", Assert.Throws<XmlRequestException>(() => new XmlRequest("")).sMessage);
+        Assert.Equal("The array is empty", Assert.Throws<XmlRequestException>(() => new XmlRequest("")).Message);
         Assert.Equal("Failed to parse the request array", Assert.Throws<XmlRequestException>(() => new XmlRequest("not xml")).sMessage);
         Assert.Equal("Must initiate an object with a byte array!", Assert.Throws<XmlRequestException>(() => new XmlRequest()).sMessage);
         Assert.Equal("Invalid XML document", Assert.Throws<XmlRequestException>(() => new XmlRequest("<Other/>").sHandshakeId).sMessage);

@@ -82,6 +82,8 @@ namespace SecureDownloadAPI
 		{
 			if(!this.disposed)
 			{
+				foreach(int handle in new List<int>(activeDownloads.Keys))
+					Close(handle);
 				if(disposing)
 				{
 					activeDownloads = null;
@@ -457,9 +459,7 @@ namespace SecureDownloadAPI
 		{
 			if(IntPtr.Zero != codecHmodule)
 			{
-				while(FreeLibrary(codecHmodule) == true)
-				{
-				}
+				FreeLibrary(codecHmodule);
 				codecHmodule = IntPtr.Zero;
 			}
 		}

@@ -48,7 +48,7 @@ namespace SecureDownloadAPI
 
         private const string requestID = "?id=5005";
         private const string requestMethod = "POST";
-        private const string requestContentType = "Content-Type: text/xml";
+        private const string requestContentType = "text/xml";
         private const string requestAgent = "Secure Download API";
 
         private const string serialNumberTag = "SerialNumber";

@@ -18,8 +18,7 @@ namespace XmlRequestHandle
         private string m_sMessage;
 
         /// <summary>
-        /// The text is kept here and not passed to the base Exception, so Message shows the default
-        /// text. Callers should read sMessage.
+        /// The same text as the base Exception's Message.
         /// </summary>
         public string sMessage
         {
@@ -41,6 +40,7 @@ namespace XmlRequestHandle
         /// string.Copy throws ArgumentNullException on null, so a null message fails construction.
         /// </summary>
         public XmlRequestException(string sMessage)
+            : base(sMessage)
         {
             //Create the message object for the exception as a string
             m_sMessage = string.Copy(sMessage);

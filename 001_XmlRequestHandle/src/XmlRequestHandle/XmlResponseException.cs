@@ -30,6 +30,7 @@ namespace XmlRequestHandle
         }
 
         public XmlResponseException(string sMessage)
+            : base(sMessage)
         {
             //Create the message object for the exception as a string
             m_sMessage = string.Copy(sMessage);
