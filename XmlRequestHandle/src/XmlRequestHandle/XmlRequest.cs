@@ -44,15 +44,12 @@ namespace XmlRequestHandle
         {
             get
             {
-                const bool bTrue = true;
-
                 // This check runs before decryption, so an empty document throws here. It does not
                 // fall through to the empty string that DecryptAndVerifyContent would return.
-                if (bTrue == IsXmlDocEmpty())
+                if (IsXmlDocEmpty())
                     throw new XmlRequestException("The XML document is empty");
 
-                string sData = DecryptAndVerifyContent();
-                return sData;
+                return DecryptAndVerifyContent();
             }
         }
 
@@ -60,12 +57,10 @@ namespace XmlRequestHandle
         {
             get
             {
-                const bool bTrue = true;
-
                 XmlNodeList pNodeList = null;
                 XmlElement pElement = null;
 
-                if (bTrue == IsXmlDocEmpty())
+                if (IsXmlDocEmpty())
                     throw new XmlRequestException("The XML document is empty");
 
                 // The lookup searches the whole document, and only the first Txn found is used.
@@ -77,8 +72,7 @@ namespace XmlRequestHandle
                 pElement = (XmlElement) pNodeList.Item(0);
                 // GetAttribute returns an empty string when the attribute is absent, so a missing
                 // id does not throw.
-                string sHandshakeId = pElement.GetAttribute(HandshakeIdAttr);
-                return sHandshakeId;
+                return pElement.GetAttribute(HandshakeIdAttr);
             }
         }
 
@@ -120,8 +114,7 @@ namespace XmlRequestHandle
         [return: MarshalAs(UnmanagedType.U1)]
         private bool IsXmlDocEmpty()
         {
-            bool bEmpty = m_bDocEmpty;
-            return bEmpty;
+            return m_bDocEmpty;
         }
 
         /// <summary>
@@ -148,9 +141,7 @@ namespace XmlRequestHandle
         /// </summary>
         private string DecryptAndVerifyContent()
         {
-            const bool bTrue = true;
-
-            if (bTrue == IsXmlDocEmpty())
+            if (IsXmlDocEmpty())
                 return "";
 
             XmlNodeList pNodeList = m_pXmlDoc.GetElementsByTagName(ContentTag);

@@ -24,8 +24,7 @@ namespace XmlRequestHandle
         {
             get
             {
-                string sTemp = m_sMessage;
-                return sTemp;
+                return m_sMessage;
             }
         }
 

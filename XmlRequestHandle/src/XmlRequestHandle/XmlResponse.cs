@@ -63,9 +63,9 @@ namespace XmlRequestHandle
                 SecureData pSig = new SecureData();
                 // The plaintext is signed before it is encrypted, because EncryptBuffer takes the
                 // signature as an argument. The receiver verifies against the decrypted text.
-                string sSignature = pSig.SignBuffer((string) value);
+                string sSignature = pSig.SignBuffer(value);
 
-                string sEncryptedData = pSig.EncryptBuffer((string) value, sSignature, 0);
+                string sEncryptedData = pSig.EncryptBuffer(value, sSignature, 0);
 
                 //Set the xml values
                 pContentNode.InnerText = sEncryptedData;
@@ -87,7 +87,7 @@ namespace XmlRequestHandle
                     throw new XmlResponseException("Cannot find Txn Tag");
                 pElement = (XmlElement) pNodeList.Item(0);
                 // Assigning again overwrites the attribute on the first Txn element.
-                pElement.SetAttribute(HandshakeIdAttr, (string) value);
+                pElement.SetAttribute(HandshakeIdAttr, value);
                 m_bHandshakeIdSet = true;
             }
         }
@@ -137,8 +137,7 @@ namespace XmlRequestHandle
             if (!m_bDataSet || !m_bHandshakeIdSet)
                 throw new XmlResponseException("Either or HandshakeId has been set");
             // OuterXml serialises the whole document, including the template nodes.
-            string sTemp = m_pXmlDoc.OuterXml;
-            return sTemp;
+            return m_pXmlDoc.OuterXml;
         }
 
         #endregion
