@@ -234,7 +234,7 @@ namespace SecureDownloadAPI
 			try
 			{
 				System.Text.StringBuilder licenseStatus = new System.Text.StringBuilder(128);
-				int logMessageLength = licenseStatus.Capacity + 1;
+				int activationCodeLength = licenseStatus.Capacity + 1;
 				int returnCode = 0;
 				string error;
 
@@ -254,7 +254,7 @@ namespace SecureDownloadAPI
 				returnCode = DownloadCodec.ActivateLicense(currentDownload.hostURL, currentDownload.digitalLicense,
 					currentDownload.digitalLicense.Length,
 					currentDownload.publicKey, 128, currentDownload.PID,
-					currentDownload.serialNumber, licenseStatus, ref logMessageLength);
+					currentDownload.serialNumber, licenseStatus, ref activationCodeLength);
 				if(returnCode != 0)
 				{
 					error = "Could Not Activate License. Error: ";
@@ -262,18 +262,18 @@ namespace SecureDownloadAPI
 					throw(new SecureDownloadException(SecureDownloadException.Type.SystemError, error));
 				}
 
-				string sLogMessage = licenseStatus.ToString(0, logMessageLength);
+				string activationCode = licenseStatus.ToString(0, activationCodeLength);
 
 				//Initialize the decoder.
 				currentDownload.codecHandle = DownloadCodec.InitializeDecoder(currentDownload.digitalLicense,
 					currentDownload.digitalLicense.Length,
 					currentDownload.publicKey, 128,currentDownload.PID,
-					currentDownload.serialNumber, currentDownload.downloadDirectory, sLogMessage, sLogMessage.Length);
+					currentDownload.serialNumber, currentDownload.downloadDirectory, activationCode, activationCode.Length);
 
 				activeDownloads[handle] = currentDownload;
 
 				licenseStatus = null;
-				logMessageLength = 0;
+				activationCodeLength = 0;
 			}
 			catch(System.Runtime.InteropServices.SEHException e)
 			{
